@@ -1,0 +1,15 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Ink;
+using System.Windows.Media.Animation;
+
+namespace Elrivan.Ux.Controls
+{
+  public partial class RawSpeakerList : UserControl
+  {
+    public RawSpeakerList ()
+    {
+      InitializeComponent();
+    }
+  }
+}

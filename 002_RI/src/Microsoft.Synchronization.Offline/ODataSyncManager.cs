@@ -1,0 +1,338 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using Microsoft.Synchronization.Offline.OData;
+
+namespace Microsoft.Synchronization.Offline
+{
+    class ODataSyncManager : IWebSyncManager, IDisposable 
+    {
+        private OfflineDataCache cache;
+        private bool syncActive;
+        private ODataAtomSerializer serializer;
+        private ManualResetEvent syncEvent;
+        private bool disposed;
+        private bool continueSync;
+
+        public ODataSyncManager(OfflineDataCache cache)
+        {
+            this.cache = cache;
+            this.syncActive = false;
+            this.serializer = new ODataAtomSerializer();
+            this.syncEvent = new ManualResetEvent(true);
+            this.disposed = false;
+            this.continueSync = true;
+        }
+
+
+        public void Sync()
+        {
+            if (cache.IsAuthenticated
+                && cache.IsNetworkAvailable
+                && !syncActive)
+            {
+                syncEvent.Reset();
+                this.syncActive = true;
+                cache.NotifySyncStarted(new SyncStartedEventArgs());
+                UploadChanges(new SyncCompleteEventArgs());
+            }
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        public void AddTableMapping<T>(string tableName, Func<T, object> keyDelegate)
+        {
+            this.serializer.AddTableMapping<T>(tableName, keyDelegate);
+        }
+
+        private void UploadChanges(SyncCompleteEventArgs args)
+        {
+            try
+            {
+                CheckForSyncCancel();
+
+                if (!string.IsNullOrEmpty(cache.Anchor))
+                {
+                    ODataServiceChanges uploadChanges = new ODataServiceChanges();
+                    foreach (OfflineDataCollection col in cache.Tables.Values)
+                    {
+                        if (!col.IsReadOnly)
+                        {
+                            col.AddChanges(uploadChanges);
+                        }
+                    }
+
+                    string parameters = cache.UserContext.GetUriAuthenticationParameters();
+
+                    DoUploadChangesRequest(parameters, uploadChanges, args);
+                }
+                else
+                {
+                    RequestChanges(args);
+                }
+            }
+            catch (Exception e)
+            {
+                HandleSyncException(e, args);                
+            }
+        }
+
+        private void DoUploadChangesRequest(string parameters, ODataServiceChanges changes, SyncCompleteEventArgs args)
+        {
+            try
+            {
+                string requestUri = "UploadChanges/" + cache.ClientInfo.ClientId;
+                if (!string.IsNullOrEmpty(parameters))
+                {
+                    requestUri += "?" + parameters;
+                }
+
+                Uri uri = new Uri(cache.ServiceAddress, requestUri);
+
+                var webRequest = System.Net.Browser.WebRequestCreator.ClientHttp.Create(uri) as HttpWebRequest;
+
+                webRequest.ContentType = "application/xml";
+                webRequest.Method = "POST";
+
+                cache.UserContext.AddAuthenticationToRequest(webRequest);
+
+                webRequest.BeginGetRequestStream(new AsyncCallback(GetUploadRequestStreamComplete), new UploadOdataStreamRequestState()
+                                                                                                        {
+                                                                                                            Changes = changes,
+                                                                                                            Request = webRequest,
+                                                                                                            EventArgs = args
+                                                                                                        });
+            }
+            catch (Exception e)
+            {
+                HandleSyncException(e, args);
+            }
+        }
+
+
+        private void GetUploadRequestStreamComplete(IAsyncResult asyncResult)
+        {
+            UploadOdataStreamRequestState state = asyncResult.AsyncState as UploadOdataStreamRequestState;
+            try
+            {
+                using (Stream input = state.Request.EndGetRequestStream(asyncResult))
+                {
+                    serializer.WriteData(this.cache.ServiceAddress.ToString(), state.Changes, input);
+                }
+
+                state.Request.BeginGetResponse(new AsyncCallback(UploadRequestComplete), state);
+            }
+            catch (Exception e)
+            {
+                HandleSyncException(e, state.EventArgs);
+            }
+        }
+
+        private void UploadRequestComplete(IAsyncResult asyncResult)
+        {
+            UploadOdataStreamRequestState state = asyncResult.AsyncState as UploadOdataStreamRequestState;
+            HttpWebRequest webRequest = state.Request;
+            try
+            {
+                CheckForSyncCancel();
+                HttpWebResponse webResponse = webRequest.EndGetResponse(asyncResult) as HttpWebResponse;
+                cache.TryNotifyOnlineStatusChanged(true);
+
+                // Update identity columns
+                FinalizeUpload(state.Changes);
+
+                state.EventArgs.ChangesUploaded = state.Changes.Data.Values.Select(k => k.Count).Sum();
+
+                RequestChanges(state.EventArgs);
+            }
+            catch (Exception e)
+            {
+                HandleSyncException(e, state.EventArgs);
+            }
+        }
+
+        private void RequestChanges(SyncCompleteEventArgs eventArgs)
+        {
+            try
+            {
+                CheckForSyncCancel();
+                string requestUri = "GetChanges/" + cache.ClientInfo.ClientId;
+
+                string parameters = cache.UserContext.GetUriAuthenticationParameters();
+                if (!string.IsNullOrEmpty(parameters))
+                {
+                    requestUri += "?" + parameters;
+                }
+
+                Uri uri = new Uri(cache.ServiceAddress, requestUri);
+                var webRequest = System.Net.Browser.WebRequestCreator.ClientHttp.Create(uri) as HttpWebRequest;
+                webRequest.Method = "POST";
+
+                cache.UserContext.AddAuthenticationToRequest(webRequest);
+
+                DownloadRequestState state = new DownloadRequestState()
+                                             {
+                                                 EventArgs = eventArgs,
+                                                 Request = webRequest
+                                             };
+
+                webRequest.BeginGetRequestStream(new AsyncCallback(GetChangesRequestStreamComplete), state);
+            }
+            catch (Exception e)
+            {
+                HandleSyncException(e, eventArgs);
+            }
+        }
+
+        private void GetChangesRequestStreamComplete(IAsyncResult asyncResult)
+        {
+            DownloadRequestState state = asyncResult.AsyncState as DownloadRequestState;
+            try
+            {
+                CheckForSyncCancel();
+                HttpWebRequest request = state.Request;
+
+                using (Stream postStream = request.EndGetRequestStream(asyncResult))
+                {
+                    if (!string.IsNullOrEmpty(cache.Anchor))
+                    {
+                        request.ContentType = "text/json";
+                        // Write anchor
+                        using (var writer = new StreamWriter(postStream))
+                        {
+                            writer.Write('"');
+                            writer.Write(cache.Anchor);
+                            writer.Write('"');
+                            writer.Flush();
+                            postStream.Flush();
+                        }
+                    }
+                }
+
+                request.BeginGetResponse(new AsyncCallback(GetChangesResponseComplete), state);
+            }
+            catch (Exception e)
+            {
+                HandleSyncException(e, state.EventArgs);
+            }
+        }
+
+        private void GetChangesResponseComplete(IAsyncResult asyncResult)
+        {
+            DownloadRequestState state = asyncResult.AsyncState as DownloadRequestState;
+            try
+            {
+                CheckForSyncCancel();
+                HttpWebRequest webRequest = state.Request;
+                HttpWebResponse webResponse = webRequest.EndGetResponse(asyncResult) as HttpWebResponse;
+                cache.TryNotifyOnlineStatusChanged(true);
+
+                Stream responseStream = webResponse.GetResponseStream();
+
+                ODataServiceChanges newChanges = serializer.ReadData(responseStream);
+                int changeCount = newChanges.Data.Values.Select(k => k.Count).Sum();
+
+                // Make changes in the DB
+                this.cache.ProcessChanges(newChanges);
+
+                state.EventArgs.ChangesDownloaded += changeCount;
+
+                // Save the data on the disk
+                ThreadPool.QueueUserWorkItem(WriteResponseThreadCallback, newChanges);
+
+                if (changeCount == 100)
+                {
+                    // Request more changes
+                    RequestChanges(state.EventArgs);
+                }
+                else
+                {
+                    if (cache.SyncCompleted != null)
+                    {
+                        state.EventArgs.SyncSucceeded = true;
+                        cache.NotifySyncCompleted(state.EventArgs);
+                    }
+                    syncActive = false;
+                    syncEvent.Set();
+                }
+            }
+            catch (Exception e)
+            {
+                HandleSyncException(e, state.EventArgs);
+            }
+        }
+
+        private void FinalizeUpload(ODataServiceChanges items)
+        {
+            // Update identity columns
+            foreach (KeyValuePair<string, List<object>> table in items.Data)
+            {
+                cache.Tables[table.Key].CompleteUpload(table.Value);
+            }
+        }
+
+        private void HandleSyncException(Exception e, SyncCompleteEventArgs eventArgs)
+        {
+            if (e is WebException)
+            {
+                WebException webException = (WebException)e;
+
+                var webResponse = webException.Response as HttpWebResponse;
+                if (webResponse != null && webResponse.StatusCode == HttpStatusCode.Forbidden)
+                {
+                    cache.IsAuthenticated = false;
+                    cache.UserContext.AuthenticationFailed();
+                }
+                else if (webResponse != null && webResponse.StatusCode == HttpStatusCode.NotFound)
+                {
+                    cache.TryNotifyOnlineStatusChanged(false);
+                }
+            }
+
+            eventArgs.SyncSucceeded = false;
+            eventArgs.Exception = e;
+            syncActive = false;
+            syncEvent.Set();
+            cache.NotifySyncCompleted(eventArgs);
+        }
+
+        internal void WriteResponseThreadCallback(object state)
+        {
+            cache.DiskManager.WriteResponse((ODataServiceChanges)state);
+        }
+
+        private void Dispose(bool disposing)
+        {
+            if (!this.disposed)
+            {
+                if (disposing)
+                {
+                    CancelSync();
+                    this.syncEvent.WaitOne(1000);
+                }
+
+                this.disposed = true;
+            }
+        }
+
+        private void CancelSync()
+        {
+            this.continueSync = false;
+        }
+
+        private void CheckForSyncCancel()
+        {
+            if (!continueSync)
+            {
+                throw new OfflineCacheException("Sync cancelled");
+            }
+        }
+    }
+}   
