@@ -21,6 +21,7 @@ namespace Microsoft.Synchronization.Offline.Tests
             {
                 cache.CacheWriteInterval = TimeSpan.FromMilliseconds(100);
                 Thread.Sleep(300);
+                cache.CacheWriteInterval = TimeSpan.FromMinutes(3);
                 AppCache.Settle();
             }
 

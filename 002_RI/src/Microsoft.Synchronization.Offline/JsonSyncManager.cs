@@ -257,13 +257,13 @@ namespace Microsoft.Synchronization.Offline
                 }
                 else
                 {
+                    syncActive = false;
                     if (cache.SyncCompleted != null)
                     {
                         state.EventArgs.SyncSucceeded = true;
                         cache.NotifySyncCompleted(state.EventArgs);
                     }
                     syncEvent.Set();
-                    syncActive = false;
                 }
             }
             catch (Exception e)

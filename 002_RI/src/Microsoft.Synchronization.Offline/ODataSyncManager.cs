@@ -254,12 +254,12 @@ namespace Microsoft.Synchronization.Offline
                 }
                 else
                 {
+                    syncActive = false;
                     if (cache.SyncCompleted != null)
                     {
                         state.EventArgs.SyncSucceeded = true;
                         cache.NotifySyncCompleted(state.EventArgs);
                     }
-                    syncActive = false;
                     syncEvent.Set();
                 }
             }
