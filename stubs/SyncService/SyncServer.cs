@@ -3,7 +3,8 @@
 //   POST /json/GetChanges/{clientId}     POST /json/UploadChanges/{clientId}     (JsonServiceChanges)
 //   POST /odata/GetChanges/{clientId}    POST /odata/UploadChanges/{clientId}    (OData Atom feed)
 // GetChanges takes the client's anchor as a JSON string, or nothing on its first sync, and answers the
-// changes after it, at most 100, with the new anchor. Anything else is answered 404.
+// changes after it, at most 100, with the new anchor. GET /clientaccesspolicy.xml lets the Silverlight app
+// call it from another site. Anything else is answered 404.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -26,6 +27,10 @@ namespace SyncService
         private static readonly XNamespace Data = "http://schemas.microsoft.com/ado/2007/08/dataservices";
         private static readonly XNamespace Sync = "http://odata.org/sync";
         private static readonly DateTime Epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+
+        private const string ClientAccessPolicy = "<?xml version=\"1.0\" encoding=\"utf-8\"?><access-policy><cross-domain-access><policy>"
+            + "<allow-from http-request-headers=\"*\"><domain uri=\"*\"/></allow-from><grant-to><resource path=\"/\" include-subpaths=\"true\"/></grant-to>"
+            + "</policy></cross-domain-access></access-policy>";
 
         private readonly HttpListener listener = new HttpListener();
         private readonly SyncStore store;
@@ -72,7 +77,14 @@ namespace SyncService
                 string[] path = context.Request.Url.AbsolutePath.Trim('/').Split('/');
                 string body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
                 bool json = path[0] == "json";
-                if (path.Length != 3 || context.Request.HttpMethod != "POST" || !(json || path[0] == "odata"))
+                if (path[0] == "clientaccesspolicy.xml")
+                {
+                    // lets a Silverlight app from another site call the service
+                    byte[] policy = Encoding.UTF8.GetBytes(ClientAccessPolicy);
+                    response.ContentType = "text/xml";
+                    response.OutputStream.Write(policy, 0, policy.Length);
+                }
+                else if (path.Length != 3 || context.Request.HttpMethod != "POST" || !(json || path[0] == "odata"))
                 {
                     response.StatusCode = 404;
                 }
