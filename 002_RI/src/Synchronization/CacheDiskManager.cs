@@ -134,7 +134,7 @@ namespace Microsoft.Synchronization.Offline
             {
                 foreach (string fileName in GetCacheFiles())
                 {
-                    string[] parts = fileName.Split(new char[] { '.' }, 3);
+                    string[] parts = fileName.Split(new char[] { '.' }, 3, StringSplitOptions.None);
                     FileType fileType = (FileType)Enum.Parse(typeof(FileType), parts[1], false);
 
                     using (IsolatedStorageFileStream stream = this.isoFile.OpenFile(GetPath(fileName), FileMode.Open))
