@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Threading;
-using Elrivan.Ux;
 using Elrivan.Ux.Model;
 using Xunit;
 
