@@ -4,7 +4,10 @@
 //   POST /odata/GetChanges/{clientId}    POST /odata/UploadChanges/{clientId}    (OData Atom feed)
 // GetChanges takes the client's anchor as a JSON string, or nothing on its first sync, and answers the
 // changes after it, at most 100, with the new anchor. GET /clientaccesspolicy.xml lets the Silverlight app
-// call it from another site. Anything else is answered 404.
+// call it from another site. GET /ServiceStatus.txt answers the text of ServiceStatus.txt beside the program
+// (AVAILABLE, or what the app is to show its user). Given the app's build folder, it also answers GET of the
+// files in it (Elrivan.xap, TestPage.html), so that the app and the service share one site. Anything else is
+// answered 404.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -34,10 +37,12 @@ namespace SyncService
 
         private readonly HttpListener listener = new HttpListener();
         private readonly SyncStore store;
+        private readonly string siteFolder;
 
-        public SyncServer(SyncStore store, int port)
+        public SyncServer(SyncStore store, int port, string siteFolder = null)
         {
             this.store = store;
+            this.siteFolder = siteFolder;
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
         }
 
@@ -77,12 +82,26 @@ namespace SyncService
                 string[] path = context.Request.Url.AbsolutePath.Trim('/').Split('/');
                 string body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
                 bool json = path[0] == "json";
+                string file = siteFolder == null ? null : Path.Combine(siteFolder, string.Join("/", path));
                 if (path[0] == "clientaccesspolicy.xml")
                 {
                     // lets a Silverlight app from another site call the service
                     byte[] policy = Encoding.UTF8.GetBytes(ClientAccessPolicy);
                     response.ContentType = "text/xml";
                     response.OutputStream.Write(policy, 0, policy.Length);
+                }
+                else if (context.Request.HttpMethod == "GET" && path.Length == 1 && path[0] == "ServiceStatus.txt")
+                {
+                    byte[] status = Encoding.UTF8.GetBytes(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "ServiceStatus.txt")).Trim());
+                    response.ContentType = "text/plain";
+                    response.OutputStream.Write(status, 0, status.Length);
+                }
+                else if (context.Request.HttpMethod == "GET" && file != null && File.Exists(file))
+                {
+                    string extension = Path.GetExtension(file).ToLowerInvariant();
+                    response.ContentType = extension == ".xap" ? "application/x-silverlight-app" : extension == ".html" ? "text/html" : "application/octet-stream";
+                    byte[] content = File.ReadAllBytes(file);
+                    response.OutputStream.Write(content, 0, content.Length);
                 }
                 else if (path.Length != 3 || context.Request.HttpMethod != "POST" || !(json || path[0] == "odata"))
                 {

@@ -52,4 +52,12 @@ namespace Elrivan.Ux
         public object State { get; set; }
         public Exception Error { get; set; }
     }
+
+    public delegate void StatusCheckCompleteCallback(StatusController controller, StatusCheckCompleteState state);
+
+    class DownloadStringState
+    {
+        public object UserState { get; set; }
+        public StatusCheckCompleteCallback UserCallback { get; set; }
+    }
 }

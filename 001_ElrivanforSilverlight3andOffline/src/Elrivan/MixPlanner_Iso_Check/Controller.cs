@@ -33,7 +33,7 @@ namespace Elrivan.Ux
 		bool syncEnabled;
 		bool notifiedSyncStatus;
 
-		StatusController statusController = new StatusController("https://sync.planner.example/ServiceStatus.txt");
+		StatusController statusController;
 		TimeSpan timeOffset = TimeSpan.FromHours(0);
 
 		public Controller()
@@ -93,6 +93,7 @@ namespace Elrivan.Ux
 		{
 			this.page = page;
 			this.service = service;
+			statusController = new StatusController(new Uri(service, "/ServiceStatus.txt"));
 			this.user = user;
 			pictureManager = new PictureManager(iso);
 			syncEnabled = true;
