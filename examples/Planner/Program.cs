@@ -24,7 +24,17 @@ namespace Planner
             }
 
             bool isOdata = args[1] == "odata";
-            OfflineDataCache cache = new OfflineDataCache("planner-" + args[1], new Uri(args[0]), isOdata);
+            OfflineDataCache cache;
+            try
+            {
+                cache = new OfflineDataCache("planner-" + args[1], new Uri(args[0]), isOdata);
+            }
+            catch (OfflineCacheException e)
+            {
+                // only one cache at a time may use the store, as the app tells its user
+                Console.Error.WriteLine(e.Message);
+                return 1;
+            }
             cache.AddReadOnlyTable<DbSpeaker>("speaker", s => s.SpeakerID);
             cache.AddReadOnlyTable<DbScheduleItem>("scheduleitem", s => s.ScheduleItemID);
             cache.AddReadOnlyTable<DbScheduleItemSpeakerRelationship>("scheduleitemspeakerrelationship", s => s.ScheduleItemID.ToString() + s.SpeakerID.ToString());
@@ -42,8 +52,9 @@ namespace Planner
             };
 
             ManualResetEvent loaded = new ManualResetEvent(false);
-            cache.EndLoad(cache.BeginLoad(new UserContext("Anonymous"), r => loaded.Set(), null));
+            IAsyncResult load = cache.BeginLoad(new UserContext("Anonymous"), r => loaded.Set(), null);
             loaded.WaitOne();
+            cache.EndLoad(load);
 
             Sync(cache, synced);
             Print<DbSpeaker>(cache, "speaker");

@@ -57,8 +57,8 @@ namespace Microsoft.Synchronization.Offline.Tests
         {
             ManualResetEvent done = new ManualResetEvent(false);
             Deployment.Current.Dispatcher.BeginInvoke(() => done.Set());
-            done.WaitOne(5000);
-            SpinWait.SpinUntil(() => ThreadPool.PendingWorkItemCount == 0, 5000);
+            Assert.True(done.WaitOne(5000));
+            Assert.True(SpinWait.SpinUntil(() => ThreadPool.PendingWorkItemCount == 0, 5000));
             Thread.Sleep(200);
         }
 

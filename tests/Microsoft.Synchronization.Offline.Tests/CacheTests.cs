@@ -1,4 +1,5 @@
 using System;
+using System.IO.IsolatedStorage;
 using System.Linq;
 using System.Threading;
 using Elrivan.Ux;
@@ -19,8 +20,9 @@ namespace Microsoft.Synchronization.Offline.Tests
             AppCache.Settle();
             if (snapshot)
             {
+                // the next tick writes a snapshot, which deletes the changes stored before it
                 cache.CacheWriteInterval = TimeSpan.FromMilliseconds(100);
-                Thread.Sleep(300);
+                Assert.True(SpinWait.SpinUntil(() => StoredFiles(cache.CachePath).SequenceEqual(new[] { "Collection" }), 10000), "no snapshot alone");
                 cache.CacheWriteInterval = TimeSpan.FromMinutes(3);
                 AppCache.Settle();
             }
@@ -28,6 +30,17 @@ namespace Microsoft.Synchronization.Offline.Tests
             string path = cache.CachePath;
             cache.Dispose();
             return AppCache.Open(path, NoService, isOdata, "alice");
+        }
+
+        /// <summary>
+        /// The kinds of the numbered files stored in the cache's folder, in the order they were written
+        /// </summary>
+        private static string[] StoredFiles(string path)
+        {
+            using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+            {
+                return store.GetFileNames(path + "/*").Where(f => char.IsDigit(f[0])).OrderBy(f => f).Select(f => f.Split('.')[1]).ToArray();
+            }
         }
 
         [Theory]
@@ -91,6 +104,13 @@ namespace Microsoft.Synchronization.Offline.Tests
             AppCache.Settle();
             cache.Dispose();
 
+            cache = AppCache.Open(path, NoService, true, "bob");
+            Assert.Empty(cache.GetTable<DbScheduleItemSelection>(AppCache.Selections));
+            Assert.Empty(AppCache.ToUpload(cache));
+            AppCache.Settle();
+            cache.Dispose();
+
+            // bob's cache is read from the store now: nothing of alice's is left there
             cache = AppCache.Open(path, NoService, true, "bob");
 
             Assert.Empty(cache.GetTable<DbScheduleItemSelection>(AppCache.Selections));

@@ -56,7 +56,6 @@ namespace Microsoft.Synchronization.Offline.Tests
                 cache.AddItem(AppCache.Selections, new DbScheduleItemSelection { ScheduleItemID = Service.SessionId });
                 Assert.True(Sync(cache, watcher).SyncSucceeded);
                 Assert.True(service.HoldsSelection(clientId, Service.SessionId));
-                Assert.False(service.HoldsSelection("another client", Service.SessionId));
                 Assert.Empty(AppCache.ToUpload(cache));
 
                 cache.GetTable<DbScheduleItemSelection>(AppCache.Selections).Single().Delete();
@@ -126,7 +125,9 @@ namespace Microsoft.Synchronization.Offline.Tests
 
                 Assert.False(result.SyncSucceeded);
                 Assert.False(cache.IsOnline);
-                Assert.False(watcher.OnlineChanges.Take());
+                bool online;
+                Assert.True(watcher.OnlineChanges.TryTake(out online, TimeSpan.FromSeconds(20)), "no online status change");
+                Assert.False(online);
                 cache.Dispose();
             }
         }

@@ -50,11 +50,6 @@ namespace Microsoft.Synchronization.Offline
                 this.isoFile.Dispose();
                 throw new OfflineCacheException("The cache " + cachePath + " is already open", e);
             }
-            catch (IOException e)
-            {
-                this.isoFile.Dispose();
-                throw new OfflineCacheException("The cache " + cachePath + " is already open", e);
-            }
 
             this.lastFileNumber = GetCacheFiles().Select(f => GetFileNumber(f)).DefaultIfEmpty(0).Max();
         }
