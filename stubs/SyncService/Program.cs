@@ -19,7 +19,7 @@ namespace SyncService
             }
 
             int port = int.Parse(args[0]);
-            string dataFile = args.Length > 1 && !Directory.Exists(args[1]) ? args[1] : Path.Combine(AppContext.BaseDirectory, "seed.json");
+            string dataFile = args.Skip(1).FirstOrDefault(a => !Directory.Exists(a)) ?? Path.Combine(AppContext.BaseDirectory, "seed.json");
             string appFolder = args.Skip(1).FirstOrDefault(Directory.Exists);
             using (SyncServer server = new SyncServer(SyncStore.Load(dataFile), port, appFolder))
             {

@@ -86,22 +86,16 @@ namespace SyncService
                 if (path[0] == "clientaccesspolicy.xml")
                 {
                     // lets a Silverlight app from another site call the service
-                    byte[] policy = Encoding.UTF8.GetBytes(ClientAccessPolicy);
-                    response.ContentType = "text/xml";
-                    response.OutputStream.Write(policy, 0, policy.Length);
+                    Answer(response, "text/xml", Encoding.UTF8.GetBytes(ClientAccessPolicy));
                 }
                 else if (context.Request.HttpMethod == "GET" && path.Length == 1 && path[0] == "ServiceStatus.txt")
                 {
-                    byte[] status = Encoding.UTF8.GetBytes(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "ServiceStatus.txt")).Trim());
-                    response.ContentType = "text/plain";
-                    response.OutputStream.Write(status, 0, status.Length);
+                    Answer(response, "text/plain", Encoding.UTF8.GetBytes(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "ServiceStatus.txt")).Trim()));
                 }
                 else if (context.Request.HttpMethod == "GET" && file != null && File.Exists(file))
                 {
                     string extension = Path.GetExtension(file).ToLowerInvariant();
-                    response.ContentType = extension == ".xap" ? "application/x-silverlight-app" : extension == ".html" ? "text/html" : "application/octet-stream";
-                    byte[] content = File.ReadAllBytes(file);
-                    response.OutputStream.Write(content, 0, content.Length);
+                    Answer(response, extension == ".xap" ? "application/x-silverlight-app" : extension == ".html" ? "text/html" : "application/octet-stream", File.ReadAllBytes(file));
                 }
                 else if (path.Length != 3 || context.Request.HttpMethod != "POST" || !(json || path[0] == "odata"))
                 {
@@ -111,9 +105,7 @@ namespace SyncService
                 {
                     string anchor;
                     List<Row> changes = store.GetChanges(path[2], body.Trim().Trim('"'), out anchor);
-                    response.ContentType = json ? "application/json" : "application/atom+xml";
-                    byte[] answer = Encoding.UTF8.GetBytes(json ? WriteJson(changes, anchor) : WriteAtom(changes, anchor));
-                    response.OutputStream.Write(answer, 0, answer.Length);
+                    Answer(response, json ? "application/json" : "application/atom+xml", Encoding.UTF8.GetBytes(json ? WriteJson(changes, anchor) : WriteAtom(changes, anchor)));
                 }
                 else if (path[1] == "UploadChanges")
                 {
@@ -134,6 +126,12 @@ namespace SyncService
                 response.StatusCode = 400;
             }
             response.Close();
+        }
+
+        private static void Answer(HttpListenerResponse response, string contentType, byte[] content)
+        {
+            response.ContentType = contentType;
+            response.OutputStream.Write(content, 0, content.Length);
         }
 
         /// <summary>
