@@ -8,7 +8,7 @@ using System.Globalization;
 
 namespace Elrivan.Ux.Model
 {
-    public class Session
+    public class Session : INotifyPropertyChanged
     {
         #region INotifyPropertyChanged
 

@@ -346,6 +346,7 @@ namespace Elrivan.Ux
 				page.ctlStatus.PinVisibility = Visibility.Collapsed;
 
 				syncEnabled = false;
+				notifiedSyncStatus = true;
 
 				page.ctlStatus.ButtonEvent +=
 					delegate

@@ -149,6 +149,7 @@ namespace Elrivan
             }
           }
           catch {}
+          finally { e.Result.Close (); }
         }
 
         // Failed to get the photo: mark it as broken and return the default picture

@@ -91,7 +91,7 @@ namespace Elrivan.Ux.Controls
         sl.SlotCount = (int)((s.EndTime - s.StartTime).TotalMinutes + 14) / 15;
         if (sl.SlotCount <= 0) sl.SlotCount = 1;
 
-        if (sl.StartSlot+sl.SlotCount >= 40) sl.SlotCount = 39 - sl.StartSlot;
+        if (sl.StartSlot+sl.SlotCount > 40) sl.SlotCount = 40 - sl.StartSlot;
 
         if (currentGroupEnd == null || sl.StartSlot > currentGroupEnd.Value)
         {
