@@ -17,7 +17,7 @@ namespace Planner
     {
         public static int Main(string[] args)
         {
-            if (args.Length < 2 || (args[1] != "json" && args[1] != "odata"))
+            if (args.Length < 2 || (args[1] != "json" && args[1] != "odata") || (args.Length > 2 && !Guid.TryParse(args[2], out _)))
             {
                 Console.Error.WriteLine("usage: Planner <service address> json|odata [schedule item id]");
                 return 2;
@@ -91,6 +91,8 @@ namespace Planner
 
         private static void Sync(OfflineDataCache cache, AutoResetEvent synced)
         {
+            // forget a sync that completed after an earlier wait gave up
+            synced.Reset();
             cache.SyncChanges();
             if (!synced.WaitOne(TimeSpan.FromSeconds(30)))
             {

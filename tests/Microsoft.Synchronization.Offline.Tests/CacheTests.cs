@@ -129,6 +129,15 @@ namespace Microsoft.Synchronization.Offline.Tests
             Assert.Throws<OfflineCacheException>(() => cache.AddTable<DbTag>("other", t => t.TagID));
             Assert.Throws<OfflineCacheException>(() => cache.AddItem("tag", new DbTag { TagID = Guid.NewGuid() }));
             Assert.Throws<ArgumentNullException>(() => cache.AddItem<DbScheduleItemSelection>(AppCache.Selections, null));
+
+            // a selection refused for its key changes nothing when it is deleted
+            DbScheduleItemSelection added = new DbScheduleItemSelection { ScheduleItemID = Guid.NewGuid() };
+            DbScheduleItemSelection refused = new DbScheduleItemSelection { ScheduleItemID = added.ScheduleItemID };
+            cache.AddItem(AppCache.Selections, added);
+            Assert.Throws<OfflineCacheException>(() => cache.AddItem(AppCache.Selections, refused));
+            refused.Delete();
+            Assert.Same(added, cache.GetTable<DbScheduleItemSelection>(AppCache.Selections).Single());
+            AppCache.Settle();
             cache.Dispose();
         }
     }

@@ -53,15 +53,20 @@ namespace Microsoft.Synchronization.Offline.Tests
                 Sync(cache, watcher);
                 string clientId = cache.ClientInfo.ClientId;
 
+                Guid other = Guid.NewGuid();
                 cache.AddItem(AppCache.Selections, new DbScheduleItemSelection { ScheduleItemID = Service.SessionId });
-                Assert.True(Sync(cache, watcher).SyncSucceeded);
+                cache.AddItem(AppCache.Selections, new DbScheduleItemSelection { ScheduleItemID = other });
+                SyncCompleteEventArgs uploaded = Sync(cache, watcher);
+                Assert.True(uploaded.SyncSucceeded);
+                Assert.Equal(2, uploaded.ChangesUploaded);
                 Assert.True(service.HoldsSelection(clientId, Service.SessionId));
+                Assert.True(service.HoldsSelection(clientId, other));
                 Assert.Empty(AppCache.ToUpload(cache));
 
-                cache.GetTable<DbScheduleItemSelection>(AppCache.Selections).Single().Delete();
+                cache.GetTable<DbScheduleItemSelection>(AppCache.Selections).Single(s => s.ScheduleItemID == Service.SessionId).Delete();
                 Assert.True(Sync(cache, watcher).SyncSucceeded);
                 Assert.False(service.HoldsSelection(clientId, Service.SessionId));
-                Assert.Empty(cache.GetTable<DbScheduleItemSelection>(AppCache.Selections));
+                Assert.Equal(other, cache.GetTable<DbScheduleItemSelection>(AppCache.Selections).Single().ScheduleItemID);
                 Assert.Empty(AppCache.ToUpload(cache));
                 AppCache.Settle();
                 cache.Dispose();
@@ -231,8 +236,13 @@ namespace Microsoft.Synchronization.Offline.Tests
 
                 Assert.Equal(1, watcher.Next().ChangesUploaded);
                 Assert.True(service.HoldsSelection(cache.ClientInfo.ClientId, Service.SessionId));
+
+                // a cache disposed before the wait is over syncs no more
+                cache.EnableSyncOnUpdate(TimeSpan.FromSeconds(2));
+                cache.GetTable<DbScheduleItemSelection>(AppCache.Selections).Single().Delete();
                 AppCache.Settle();
                 cache.Dispose();
+                Assert.False(watcher.Completed.TryTake(out _, 3000));
             }
         }
     }

@@ -146,12 +146,13 @@ namespace Microsoft.Synchronization.Offline
             {
                 CheckForSyncCancel();
                 HttpWebResponse webResponse = webRequest.EndGetResponse(asyncResult) as HttpWebResponse;
+                webResponse.Close();
                 cache.TryNotifyOnlineStatusChanged(true);
 
                 // Update identity columns
                 FinalizeUpload(state.Items);
 
-                state.EventArgs.ChangesUploaded = state.Items.Count;
+                state.EventArgs.ChangesUploaded = state.Changes.Tables.Values.Select(v => v.Count).Sum();
 
                 RequestChanges(state.EventArgs);
             }
@@ -177,6 +178,10 @@ namespace Microsoft.Synchronization.Offline
                 Uri uri = new Uri(cache.ServiceAddress, requestUri);
                 var webRequest = System.Net.Browser.WebRequestCreator.ClientHttp.Create(uri) as HttpWebRequest;
                 webRequest.Method = "POST";
+                if (!string.IsNullOrEmpty(cache.Anchor))
+                {
+                    webRequest.ContentType = "text/json";
+                }
 
                 cache.UserContext.AddAuthenticationToRequest(webRequest);
 
@@ -206,7 +211,6 @@ namespace Microsoft.Synchronization.Offline
                 {
                     if (!string.IsNullOrEmpty(cache.Anchor))
                     {
-                        request.ContentType = "text/json";
                         // Write anchor
                         using (var writer = new StreamWriter(postStream))
                         {
@@ -237,9 +241,12 @@ namespace Microsoft.Synchronization.Offline
                 HttpWebResponse webResponse = webRequest.EndGetResponse(asyncResult) as HttpWebResponse;
                 cache.TryNotifyOnlineStatusChanged(true);
 
-                Stream responseStream = webResponse.GetResponseStream();
-                DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(JsonServiceChanges));
-                JsonServiceChanges newChanges = ser.ReadObject(responseStream) as JsonServiceChanges;
+                JsonServiceChanges newChanges;
+                using (Stream responseStream = webResponse.GetResponseStream())
+                {
+                    DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(JsonServiceChanges));
+                    newChanges = ser.ReadObject(responseStream) as JsonServiceChanges;
+                }
 
                 int changeCount = newChanges.Tables.Values.Select(v => v.Count).Sum();
                 // Make changes in the DB
@@ -318,8 +325,14 @@ namespace Microsoft.Synchronization.Offline
                 if (disposing)
                 {
                     CancelSync();
-                    this.syncEvent.WaitOne(1000);
+                    if (this.syncEvent.WaitOne(1000))
+                    {
+                        // no sync is left to set it
+                        this.syncEvent.Close();
+                    }
                 }
+
+                this.disposed = true;
             }
         }
 

@@ -143,6 +143,7 @@ namespace Microsoft.Synchronization.Offline
             {
                 CheckForSyncCancel();
                 HttpWebResponse webResponse = webRequest.EndGetResponse(asyncResult) as HttpWebResponse;
+                webResponse.Close();
                 cache.TryNotifyOnlineStatusChanged(true);
 
                 // Update identity columns
@@ -174,6 +175,10 @@ namespace Microsoft.Synchronization.Offline
                 Uri uri = new Uri(cache.ServiceAddress, requestUri);
                 var webRequest = System.Net.Browser.WebRequestCreator.ClientHttp.Create(uri) as HttpWebRequest;
                 webRequest.Method = "POST";
+                if (!string.IsNullOrEmpty(cache.Anchor))
+                {
+                    webRequest.ContentType = "text/json";
+                }
 
                 cache.UserContext.AddAuthenticationToRequest(webRequest);
 
@@ -203,7 +208,6 @@ namespace Microsoft.Synchronization.Offline
                 {
                     if (!string.IsNullOrEmpty(cache.Anchor))
                     {
-                        request.ContentType = "text/json";
                         // Write anchor
                         using (var writer = new StreamWriter(postStream))
                         {
@@ -234,9 +238,11 @@ namespace Microsoft.Synchronization.Offline
                 HttpWebResponse webResponse = webRequest.EndGetResponse(asyncResult) as HttpWebResponse;
                 cache.TryNotifyOnlineStatusChanged(true);
 
-                Stream responseStream = webResponse.GetResponseStream();
-
-                ODataServiceChanges newChanges = serializer.ReadData(responseStream);
+                ODataServiceChanges newChanges;
+                using (Stream responseStream = webResponse.GetResponseStream())
+                {
+                    newChanges = serializer.ReadData(responseStream);
+                }
                 int changeCount = newChanges.Data.Values.Select(k => k.Count).Sum();
 
                 // Make changes in the DB
@@ -315,7 +321,11 @@ namespace Microsoft.Synchronization.Offline
                 if (disposing)
                 {
                     CancelSync();
-                    this.syncEvent.WaitOne(1000);
+                    if (this.syncEvent.WaitOne(1000))
+                    {
+                        // no sync is left to set it
+                        this.syncEvent.Close();
+                    }
                 }
 
                 this.disposed = true;

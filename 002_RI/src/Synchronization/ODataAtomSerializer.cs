@@ -102,7 +102,7 @@ namespace Microsoft.Synchronization.Offline.OData
 
             // Create the root element shared by all feed implementations
             XElement element = new XElement(AtomHelper.AtomNamespace + "feed",
-                new XAttribute(XNamespace.Xmlns + "base", localNamespace),
+                new XAttribute(XNamespace.Xml + "base", localNamespace),
                 new XAttribute("xmlns", AtomHelper.AtomNamespace),
                 new XAttribute(XNamespace.Xmlns + "d", AtomHelper.DataServicesDataNamespace),
                 new XAttribute(XNamespace.Xmlns + "m", AtomHelper.DataServicesMetadataNamespace),

@@ -77,6 +77,11 @@ namespace Microsoft.Synchronization.Offline.OData
                 WriteProperty(kvp.Key, value, kvp.Value.ReturnType, properties);
             }
 
+            foreach (KeyValuePair<string, FieldInfo> kvp in this.fieldPropertyMap)
+            {
+                WriteProperty(kvp.Key, kvp.Value.GetValue(o), kvp.Value.FieldType, properties);
+            }
+
             element.Add(properties);
         }
 
@@ -84,7 +89,7 @@ namespace Microsoft.Synchronization.Offline.OData
         {
             string tag;
             string rvalue;
-            switch (type.Name)
+            switch ((Nullable.GetUnderlyingType(type) ?? type).Name)
             {
                 case "String":
                     tag = "Edm.String";
@@ -95,7 +100,7 @@ namespace Microsoft.Synchronization.Offline.OData
                     rvalue = (string)Convert.ChangeType(value, typeof(string), CultureInfo.InvariantCulture);
                     break;
                 case "SByte":
-                    tag = "Edm.String";
+                    tag = "Edm.SByte";
                     rvalue = (string)Convert.ChangeType(value, typeof(string), CultureInfo.InvariantCulture);
                     break;
                 case "Int16":
@@ -128,23 +133,23 @@ namespace Microsoft.Synchronization.Offline.OData
                     break;
                 case "DateTime":
                     tag = "Edm.DateTime";
-                    rvalue = XmlConvert.ToString((DateTime)value, XmlDateTimeSerializationMode.Utc);
+                    rvalue = value == null ? null : XmlConvert.ToString((DateTime)value, XmlDateTimeSerializationMode.Utc);
                     break;
-                case "Binary":
+                case "Byte[]":
                     tag = "Edm.Binary";
-                    rvalue = Convert.ToBase64String((byte[])value);
+                    rvalue = value == null ? null : Convert.ToBase64String((byte[])value);
                     break;
                 case "Guid":
                     tag = "Edm.Guid";
-                    rvalue = ((Guid)value).ToString();
+                    rvalue = value == null ? null : ((Guid)value).ToString();
                     break;
                 case "DateTimeOffset":
                     tag = "Edm.DateTimeOffset";
-                    rvalue = XmlConvert.ToString((DateTimeOffset)value);
+                    rvalue = value == null ? null : XmlConvert.ToString((DateTimeOffset)value);
                     break;
-                case "Time":
+                case "TimeSpan":
                     tag = "Edm.Time";
-                    rvalue = XmlConvert.ToString((TimeSpan)value);
+                    rvalue = value == null ? null : XmlConvert.ToString((TimeSpan)value);
                     break;
                 default:
                     return;
@@ -152,6 +157,10 @@ namespace Microsoft.Synchronization.Offline.OData
 
             XElement child = new XElement(AtomHelper.DataServicesDataNamespace + name, rvalue);
             child.Add(new XAttribute(AtomHelper.DataServicesMetadataNamespace + "type", tag));
+            if (value == null)
+            {
+                child.Add(new XAttribute(AtomHelper.DataServicesMetadataNamespace + "null", "true"));
+            }
             element.Add(child);
         }
 

@@ -221,6 +221,9 @@ namespace Microsoft.Synchronization.Offline
                         cacheFlushTimer = null;
                     }
 
+                    this.syncUpdateTimer.Stop();
+                    NetworkChange.NetworkAddressChanged -= NetworkChange_NetworkAddressChanged;
+
                     this.syncEvent.Close();
                 }
 

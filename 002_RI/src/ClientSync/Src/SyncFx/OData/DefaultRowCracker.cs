@@ -254,7 +254,7 @@ namespace Microsoft.Synchronization.Offline.OData
         private void AppendColumnFromDateTimeElement(XElement entry, XName name)
         {
             XElement element = entry.Element(name);
-            this.AppendColumn(name, typeof(string), typeof(string).Name, element == null ? null : (object)XmlConvert.ToDateTime(element.Value, XmlDateTimeSerializationMode.RoundtripKind));
+            this.AppendColumn(name, typeof(DateTime), typeof(DateTime).Name, element == null ? null : (object)XmlConvert.ToDateTime(element.Value, XmlDateTimeSerializationMode.RoundtripKind));
         }
 
         /// <summary>

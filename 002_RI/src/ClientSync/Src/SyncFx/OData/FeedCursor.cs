@@ -142,9 +142,9 @@ namespace Microsoft.Synchronization.Offline.OData
 
                     this.baseUrl = new Pair(this.baseUrl == null ? new Uri(baseAttr) : new Uri(this.baseUrl.Url, baseAttr), 1);
                 }
-                else if (this.baseUrl != null)
+                else if (this.baseUrl != null && !this.reader.IsEmptyElement)
                 {
-                    // An xml element without xml:base attribute, increase the depth
+                    // An xml element without xml:base attribute, that has an end element, increase the depth
                     this.baseUrl.Depth++;
                 }
             }
@@ -159,7 +159,7 @@ namespace Microsoft.Synchronization.Offline.OData
                     if (this.baseUrl.Depth == 0)
                     {
                         // If any xml:base element is cached, retreive the last processed xml:base element as the current
-                        this.baseUrl = this.baseUrlStack == null ? null : this.baseUrlStack.Pop();
+                        this.baseUrl = this.baseUrlStack == null || this.baseUrlStack.Count == 0 ? null : this.baseUrlStack.Pop();
                     }
                 }
             }

@@ -261,10 +261,11 @@ namespace Microsoft.Synchronization.Offline
 
             if (changes.Count > 0)
             {
-                if (this.collection_changed != null)
+                NotifyCollectionChangedEventHandler handler = this.collection_changed;
+                if (handler != null)
                 {
                     Deployment.Current.Dispatcher.BeginInvoke(() =>
-                        this.collection_changed(this, 
+                        handler(this, 
                         new NotifyCollectionChangedEventArgs(
                         NotifyCollectionChangedAction.Reset)));
                 }
@@ -300,10 +301,11 @@ namespace Microsoft.Synchronization.Offline
 
             if (changes.Count > 0)
             {
-                if (this.collection_changed != null)
+                NotifyCollectionChangedEventHandler handler = this.collection_changed;
+                if (handler != null)
                 {
                     Deployment.Current.Dispatcher.BeginInvoke(() =>
-                        this.collection_changed(this, 
+                        handler(this, 
                         new NotifyCollectionChangedEventArgs(
                         NotifyCollectionChangedAction.Reset)));
                 }
@@ -342,10 +344,11 @@ namespace Microsoft.Synchronization.Offline
 
             if (items.Count > 0)
             {
-                if (this.collection_changed != null)
+                NotifyCollectionChangedEventHandler handler = this.collection_changed;
+                if (handler != null)
                 {
                     Deployment.Current.Dispatcher.BeginInvoke(() =>
-                        this.collection_changed(this,
+                        handler(this,
                         new NotifyCollectionChangedEventArgs(
                         NotifyCollectionChangedAction.Reset)));
                 }
@@ -380,10 +383,11 @@ namespace Microsoft.Synchronization.Offline
 
             if (changes.Count > 0)
             {
-                if (this.collection_changed != null)
+                NotifyCollectionChangedEventHandler handler = this.collection_changed;
+                if (handler != null)
                 {
                     Deployment.Current.Dispatcher.BeginInvoke(() =>
-                        this.collection_changed(this,
+                        handler(this,
                         new NotifyCollectionChangedEventArgs(
                         NotifyCollectionChangedAction.Reset)));
                 }
@@ -482,6 +486,7 @@ namespace Microsoft.Synchronization.Offline
             {
                 if (this.data.ContainsKey(key))
                 {
+                    newItem.ObjectChanged -= ObjectChanged;
                     throw new OfflineCacheException("Cannot add item to table " + this.TableName + " because an item with the same key already exists in the table");
                 }
 
@@ -495,10 +500,11 @@ namespace Microsoft.Synchronization.Offline
                 new ItemChange<T> { Item = newItem, IsCreate = true, IsTombstone = false, IsDirty = true });
 
             //fire off the notification that the item has been added
-            if (this.collection_changed != null)
+            NotifyCollectionChangedEventHandler handler = this.collection_changed;
+            if (handler != null)
             {
                 Deployment.Current.Dispatcher.BeginInvoke(() =>
-                    this.collection_changed(this, 
+                    handler(this, 
                     new NotifyCollectionChangedEventArgs(
                     NotifyCollectionChangedAction.Reset)));
             }
@@ -530,10 +536,11 @@ namespace Microsoft.Synchronization.Offline
                 new ItemChange<T> { Item = t, IsCreate = false, IsTombstone = isTombstone, IsDirty = true });
 
             //fire off the notification that the item has been changed
-            if (this.collection_changed != null)
+            NotifyCollectionChangedEventHandler handler = this.collection_changed;
+            if (handler != null)
             {
                 Deployment.Current.Dispatcher.BeginInvoke(() =>
-                    this.collection_changed(this, new NotifyCollectionChangedEventArgs(
+                    handler(this, new NotifyCollectionChangedEventArgs(
                         NotifyCollectionChangedAction.Reset)));
             }
 
