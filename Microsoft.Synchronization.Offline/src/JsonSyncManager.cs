@@ -257,7 +257,7 @@ namespace Microsoft.Synchronization.Offline
                 // Save the data on the disk
                 ThreadPool.QueueUserWorkItem(WriteResponseThreadCallback, newChanges);
 
-                if (changeCount == 100)
+                if (changeCount == OfflineDataCache.BatchSize)
                 {
                     // Request more changes
                     RequestChanges(state.EventArgs);

@@ -253,7 +253,7 @@ namespace Microsoft.Synchronization.Offline
                 // Save the data on the disk
                 ThreadPool.QueueUserWorkItem(WriteResponseThreadCallback, newChanges);
 
-                if (changeCount == 100)
+                if (changeCount == OfflineDataCache.BatchSize)
                 {
                     // Request more changes
                     RequestChanges(state.EventArgs);
@@ -311,7 +311,7 @@ namespace Microsoft.Synchronization.Offline
 
         internal void WriteResponseThreadCallback(object state)
         {
-            cache.DiskManager.WriteResponse((ODataServiceChanges)state);
+            cache.DiskManager.WriteResponse(state);
         }
 
         private void Dispose(bool disposing)

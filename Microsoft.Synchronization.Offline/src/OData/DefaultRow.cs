@@ -53,7 +53,7 @@ namespace Microsoft.Synchronization.Offline.OData
                 int uniquer = 1;
                 while (true)
                 {
-                    XName uniqueName = XName.Get(string.Format(CultureInfo.InvariantCulture, "{0}{1}", name.LocalName, uniquer), name.NamespaceName);
+                    XName uniqueName = XName.Get(string.Format(CultureInfo.InvariantCulture, Constants.DisambiguatedColumnName, name.LocalName, uniquer), name.NamespaceName);
                     if (!cells.ContainsKey(uniqueName))
                     {
                         name = uniqueName;

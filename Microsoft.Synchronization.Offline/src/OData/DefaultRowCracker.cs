@@ -274,7 +274,7 @@ namespace Microsoft.Synchronization.Offline.OData
             string fieldName;
             foreach (XElement element in e.Elements())
             {
-                fieldName = string.Format(CultureInfo.InvariantCulture, "{0}_{1}", namePrefix, element.Name.LocalName);
+                fieldName = string.Format(CultureInfo.InvariantCulture, Constants.ComplexElementName, namePrefix, element.Name.LocalName);
                 if (element.HasElements)
                 {
                     this.AppendColumnsFromComplexElement(fieldName, element, ns);
