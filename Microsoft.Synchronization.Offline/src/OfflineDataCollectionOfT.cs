@@ -16,7 +16,7 @@ namespace Microsoft.Synchronization.Offline
     internal class OfflineDataCollection<T> : OfflineDataCollection, INotifyCollectionChanged, IEnumerable<T>
         where T : OfflineDataObject
     {
-        private NotifyCollectionChangedEventHandler collection_changed;
+        private NotifyCollectionChangedEventHandler collectionChanged;
 
         /// <summary>
         /// Keeps track of all the items in the underlying collection
@@ -261,7 +261,7 @@ namespace Microsoft.Synchronization.Offline
 
             if (changes.Count > 0)
             {
-                NotifyCollectionChangedEventHandler handler = this.collection_changed;
+                NotifyCollectionChangedEventHandler handler = this.collectionChanged;
                 if (handler != null)
                 {
                     Deployment.Current.Dispatcher.BeginInvoke(() =>
@@ -276,9 +276,9 @@ namespace Microsoft.Synchronization.Offline
         {
             lock (syncRoot)
             {
-                foreach (object loopVar in changes)
+                foreach (object change in changes)
                 {
-                    ChangeWrapper<T> toAdd = (ChangeWrapper<T>) loopVar;
+                    ChangeWrapper<T> toAdd = (ChangeWrapper<T>) change;
 
                     if (toAdd.IsTombstone)
                     {
@@ -301,7 +301,7 @@ namespace Microsoft.Synchronization.Offline
 
             if (changes.Count > 0)
             {
-                NotifyCollectionChangedEventHandler handler = this.collection_changed;
+                NotifyCollectionChangedEventHandler handler = this.collectionChanged;
                 if (handler != null)
                 {
                     Deployment.Current.Dispatcher.BeginInvoke(() =>
@@ -344,7 +344,7 @@ namespace Microsoft.Synchronization.Offline
 
             if (items.Count > 0)
             {
-                NotifyCollectionChangedEventHandler handler = this.collection_changed;
+                NotifyCollectionChangedEventHandler handler = this.collectionChanged;
                 if (handler != null)
                 {
                     Deployment.Current.Dispatcher.BeginInvoke(() =>
@@ -359,9 +359,9 @@ namespace Microsoft.Synchronization.Offline
         {
             lock (syncRoot)
             {
-                foreach (object loopVar in changes)
+                foreach (object change in changes)
                 {
-                    ItemChange<T> toAdd = loopVar as ItemChange<T>;
+                    ItemChange<T> toAdd = change as ItemChange<T>;
 
                     object key = this.keyDelegate(toAdd.Item);
 
@@ -383,7 +383,7 @@ namespace Microsoft.Synchronization.Offline
 
             if (changes.Count > 0)
             {
-                NotifyCollectionChangedEventHandler handler = this.collection_changed;
+                NotifyCollectionChangedEventHandler handler = this.collectionChanged;
                 if (handler != null)
                 {
                     Deployment.Current.Dispatcher.BeginInvoke(() =>
@@ -500,7 +500,7 @@ namespace Microsoft.Synchronization.Offline
                 new ItemChange<T> { Item = newItem, IsCreate = true, IsTombstone = false, IsDirty = true });
 
             //fire off the notification that the item has been added
-            NotifyCollectionChangedEventHandler handler = this.collection_changed;
+            NotifyCollectionChangedEventHandler handler = this.collectionChanged;
             if (handler != null)
             {
                 Deployment.Current.Dispatcher.BeginInvoke(() =>
@@ -536,7 +536,7 @@ namespace Microsoft.Synchronization.Offline
                 new ItemChange<T> { Item = t, IsCreate = false, IsTombstone = isTombstone, IsDirty = true });
 
             //fire off the notification that the item has been changed
-            NotifyCollectionChangedEventHandler handler = this.collection_changed;
+            NotifyCollectionChangedEventHandler handler = this.collectionChanged;
             if (handler != null)
             {
                 Deployment.Current.Dispatcher.BeginInvoke(() =>
@@ -570,27 +570,27 @@ namespace Microsoft.Synchronization.Offline
         {
             add
             {
-                NotifyCollectionChangedEventHandler handler2;
-                NotifyCollectionChangedEventHandler collection_changed = this.collection_changed;
+                NotifyCollectionChangedEventHandler previous;
+                NotifyCollectionChangedEventHandler current = this.collectionChanged;
                 do
                 {
-                    handler2 = collection_changed;
-                    NotifyCollectionChangedEventHandler handler3 = (NotifyCollectionChangedEventHandler) Delegate.Combine(handler2, value);
-                    collection_changed = Interlocked.CompareExchange<NotifyCollectionChangedEventHandler>(ref this.collection_changed, handler3, handler2);
+                    previous = current;
+                    NotifyCollectionChangedEventHandler combined = (NotifyCollectionChangedEventHandler) Delegate.Combine(previous, value);
+                    current = Interlocked.CompareExchange(ref this.collectionChanged, combined, previous);
                 }
-                while (collection_changed != handler2);
+                while (current != previous);
             }
             remove
             {
-                NotifyCollectionChangedEventHandler handler2;
-                NotifyCollectionChangedEventHandler collection_changed = this.collection_changed;
+                NotifyCollectionChangedEventHandler previous;
+                NotifyCollectionChangedEventHandler current = this.collectionChanged;
                 do
                 {
-                    handler2 = collection_changed;
-                    NotifyCollectionChangedEventHandler handler3 = (NotifyCollectionChangedEventHandler) Delegate.Remove(handler2, value);
-                    collection_changed = Interlocked.CompareExchange<NotifyCollectionChangedEventHandler>(ref this.collection_changed, handler3, handler2);
+                    previous = current;
+                    NotifyCollectionChangedEventHandler remaining = (NotifyCollectionChangedEventHandler) Delegate.Remove(previous, value);
+                    current = Interlocked.CompareExchange(ref this.collectionChanged, remaining, previous);
                 }
-                while (collection_changed != handler2);
+                while (current != previous);
             }
         }
 

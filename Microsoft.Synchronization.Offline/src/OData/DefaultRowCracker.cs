@@ -55,7 +55,7 @@ namespace Microsoft.Synchronization.Offline.OData
         /// Get all the xml elements whose namespace is not Atom.
         /// </summary>
         /// <param name="elements">Element set to examine.</param>
-        private IEnumerable<XElement> GetAllNameSpaces(IEnumerable<XElement> elements)
+        private IEnumerable<XElement> GetNonAtomElements(IEnumerable<XElement> elements)
         {
             List<XElement> filteredItems = new List<XElement>();
 
@@ -83,10 +83,10 @@ namespace Microsoft.Synchronization.Offline.OData
         private void LoadCustomElements(XElement entry)
         {
             
-            IEnumerable<XElement> validNameSpaces = entry.Elements();
-            validNameSpaces = GetAllNameSpaces(validNameSpaces);
+            IEnumerable<XElement> customElements = entry.Elements();
+            customElements = GetNonAtomElements(customElements);
 
-            foreach (XElement element in validNameSpaces)
+            foreach (XElement element in customElements)
             {
                 if (element.HasElements)
                 {
@@ -293,8 +293,7 @@ namespace Microsoft.Synchronization.Offline.OData
             {
                 if (categoryElement.Attribute("label") != null && categoryElement.Attribute("label").Value == "table")
                 {
-                    string tableName = categoryElement.Attribute("term").Value;
-                    this.currentRow.TableName = tableName;
+                    this.currentRow.TableName = categoryElement.Attribute("term").Value;
                 }
             }
         }
