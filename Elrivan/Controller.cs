@@ -156,8 +156,7 @@ namespace Elrivan.Ux
 		private void DisplayInitialWindow()
 		{
 			// see if we've enough quota, typically 10mb just to be safe
-			bool enoughQuota = false;
-			enoughQuota = (iso.Quota >= 10 * 1024 * 1024);
+			bool enoughQuota = (iso.Quota >= 10 * 1024 * 1024);
 			if (!enoughQuota)
 			{
 				page.ctlLogin.Text = "Thank you for using the OBNOFEN Session Planner (Beta). This tool allows you to browse Sessions, Workshops\r\n" +
@@ -177,11 +176,11 @@ namespace Elrivan.Ux
 			}
 			else
 			{
-				OnUxLoaded2();
+				LoadCache();
 			}
 		}
 
-		private void OnUxLoaded2()
+		private void LoadCache()
 		{
 			if (CreateCache())
 			{
@@ -221,7 +220,7 @@ namespace Elrivan.Ux
 				page.ctlMixInfo.SpeakerFilterChanged += (object a, EventArgs b) => page.DisplaySpeakers();
 
 				// kick off our async pattern, we need to load our cache first and then finish the UX
-				cache.BeginLoad(new UserContext(user), OnUxLoaded3, this);
+				cache.BeginLoad(new UserContext(user), OnCacheLoaded, this);
 			}
 		}
 
@@ -262,13 +261,13 @@ namespace Elrivan.Ux
 			timer.Interval = TimeSpan.FromMilliseconds(100);
 			timer.Tick += delegate
 			{
-				OnUxLoaded2();
+				LoadCache();
 				timer.Stop();
 			};
 			timer.Start();
 		}
 
-		private void OnUxLoaded3(IAsyncResult result)
+		private void OnCacheLoaded(IAsyncResult result)
 		{
 			cache.EndLoad(result);
 
@@ -284,7 +283,7 @@ namespace Elrivan.Ux
 				cache.OnlineStatusChanged += OnlineStatusChangedForStatusCheck;
 
 				// the status controller just times out if sync is down
-				page.Dispatcher.BeginInvoke(OnUxLoaded4);
+				page.Dispatcher.BeginInvoke(StartSync);
 			}
 			else if (state.Status != "AVAILABLE")
 			{
@@ -292,11 +291,11 @@ namespace Elrivan.Ux
 			}
 			else
 			{
-				page.Dispatcher.BeginInvoke(OnUxLoaded4);
+				page.Dispatcher.BeginInvoke(StartSync);
 			}
 		}
 
-		private void OnUxLoaded4()
+		private void StartSync()
 		{
 			RebindData();
 
@@ -562,11 +561,11 @@ namespace Elrivan.Ux
 			{
 				// set our amount of space up to 10mb
 				int sizeNeeded = 10 * 1024 * 1024;
-				bool gotQuote = (iso.Quota < sizeNeeded) ? iso.IncreaseQuotaTo(sizeNeeded) : true;
-				if (gotQuote)
+				bool gotQuota = (iso.Quota < sizeNeeded) ? iso.IncreaseQuotaTo(sizeNeeded) : true;
+				if (gotQuota)
 				{
 					page.ctlLogin.Visibility = System.Windows.Visibility.Collapsed;
-					OnUxLoaded2();
+					LoadCache();
 				}
 				else
 				{

@@ -73,10 +73,10 @@ namespace Elrivan
         state.Callback = callback;
         state.Key = speaker.Key;
 
-        ThreadPool.QueueUserWorkItem (new WaitCallback (LoadPictureAsync2), state);
+        ThreadPool.QueueUserWorkItem (new WaitCallback (LoadStoredPicture), state);
       }
 
-      private void LoadPictureAsync2 (object p)
+      private void LoadStoredPicture (object p)
       {
         PictureManagerAsyncState state = p as PictureManagerAsyncState;
         using (IsolatedStorageFile iso = IsolatedStorageFile.GetUserStoreForApplication()) {
@@ -105,18 +105,18 @@ namespace Elrivan
         // Otherwise, asynchronously request the photo from the server
         dispatcher.BeginInvoke (() =>
         {
-          LoadPictureAsync3 (state);
+          DownloadPicture (state);
         });
       }
 
-      private void LoadPictureAsync3 (PictureManagerAsyncState state)
+      private void DownloadPicture (PictureManagerAsyncState state)
       {
         WebClient wc = new WebClient();
-        wc.OpenReadCompleted += new OpenReadCompletedEventHandler (LoadPictureAsync4);
+        wc.OpenReadCompleted += new OpenReadCompletedEventHandler (OnPictureDownloaded);
         wc.OpenReadAsync (new Uri ("https://sync.conference.example/speakerPictures.aspx?speakerName=" + state.Key), state);
       }
 
-      private void LoadPictureAsync4 (object sender, OpenReadCompletedEventArgs e)
+      private void OnPictureDownloaded (object sender, OpenReadCompletedEventArgs e)
       {
         PictureManagerAsyncState state = e.UserState as PictureManagerAsyncState;
         if (e.Error == null) {

@@ -44,18 +44,18 @@ namespace Elrivan.Ux.Controls
         {
             if (rd.Height.IsAuto)
             {
-                foreach (RowDefinition ctl2 in this.gridRoot.RowDefinitions)
+                foreach (RowDefinition row in this.gridRoot.RowDefinitions)
                 {
-                    if (ctl2 == rd)
-                        ctl2.Height = new GridLength(1, GridUnitType.Star);
-                    else if (ctl2.Height.IsStar)
-                        ctl2.Height = GridLength.Auto;
+                    if (row == rd)
+                        row.Height = new GridLength(1, GridUnitType.Star);
+                    else if (row.Height.IsStar)
+                        row.Height = GridLength.Auto;
                 }
 
-                foreach (UIElement ctl2 in this.collapsableControls)
+                foreach (UIElement control in this.collapsableControls)
                 {
-                    if (ctl2.Visibility != Visibility.Collapsed)
-                        ctl2.Visibility = Visibility.Collapsed;
+                    if (control.Visibility != Visibility.Collapsed)
+                        control.Visibility = Visibility.Collapsed;
                 }
 
                 ctl.Visibility = Visibility.Visible;

@@ -122,7 +122,7 @@ namespace Elrivan.Ux.Controls
       r2.Height = new GridLength (1, GridUnitType.Star);
       this.gridMain.RowDefinitions.Add (r2);
 
-      DateTime time = new DateTime (1900, 1, 1, 8, 0, 0);
+      DateTime time = new DateTime (1900, 1, 1, startHour, 0, 0);
       for (int i=0; i<20; i++)
       {
         Border ctlBorder = new Border ();
